@@ -163,8 +163,8 @@ namespace ZapretGui.Core
         {
             if (value.StartsWith("PING:", StringComparison.OrdinalIgnoreCase))
                 return new TestTarget { Name = name, PingTarget = value.Substring(5).Trim() };
-            // The host is the value with the scheme and everything from the first slash removed.
-            string host = Regex.Replace(Regex.Replace(value, "^https?://", ""), "/.*$", "");
+            // The host is the value with the scheme and everything from the port or first slash removed.
+            string host = Regex.Replace(Regex.Replace(value, "^https?://", ""), "[:/].*$", "");
             return new TestTarget { Name = name, Url = value, PingTarget = host };
         }
     }

@@ -198,7 +198,7 @@ namespace ZapretGui.UI
                 MessageBox.Show(this, "Порты: числа до 65535 или диапазоны через запятую, например 1024-65535.", "Игровой фильтр", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            var g = new GameFilter { Mode = gAll.Checked ? GameMode.All : gTcp.Checked ? GameMode.Tcp : gUdp.Checked ? GameMode.Udp : GameMode.Off, TcpRange = tcp, UdpRange = udp };
+            var g = new GameFilter { Mode = gAll.Checked ? GameMode.All : gTcp.Checked ? GameMode.Tcp : gUdp.Checked ? GameMode.Udp : GameMode.Disabled, TcpRange = tcp, UdpRange = udp };
             g.Save(m.F);
             m.Log($"Игровой фильтр: {g.Mode}, TCP {tcp}, UDP {udp}");
             // The page is reloaded from what was saved, so the fields show the normalized ranges

@@ -269,7 +269,7 @@ namespace ZapretGui.UI {
                     for (int i = 0; i < 4; i++) using (var p = new Pen(Draw.Alpha(Theme.Accent, i == 0 ? 255 : 50 - i * 12))) g.DrawLine(p, r.Width - 1 - i, 0, r.Width - 1 - i, r.Height);
                     break;
                 case Kind.Classic:
-                    using (var b = new System.Drawing.Drawing2D.LinearGradientBrush(r, Theme.Sidebar, Theme.SidebarEnd, 0))
+                    using (var b = new System.Drawing.Drawing2D.LinearGradientBrush(r, Theme.Sidebar, Theme.SidebarEnd, 0f))
                         g.FillRectangle(b, r);
                     break;
                 case Kind.Neon:

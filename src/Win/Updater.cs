@@ -12,9 +12,11 @@ namespace ZapretGui.Win;
 // Обновление zapret, ipset-списка и hosts из репозитория релизов.
 public static class Updater
 {
-    const string Raw = "https://raw.githubusercontent.com/Flowseal/zapret-discord-youtube/main/.service/";
+    // ZAPRET_GUI_SERVER (адрес вида http://127.0.0.1:8642), если задана, заменяет оба адреса GitHub
+    static string Server => Environment.GetEnvironmentVariable("ZAPRET_GUI_SERVER");
+    static string Raw => Server == null ? "https://raw.githubusercontent.com/Flowseal/zapret-discord-youtube/main/.service/" : Server + "/.service/";
     public const string ReleasesPage = "https://github.com/Flowseal/zapret-discord-youtube/releases/latest";
-    const string LatestApi = "https://api.github.com/repos/Flowseal/zapret-discord-youtube/releases/latest";
+    static string LatestApi => Server == null ? "https://api.github.com/repos/Flowseal/zapret-discord-youtube/releases/latest" : Server + "/releases/latest";
 
     // пользовательские списки, флаги и кэши при обновлении не перетираются
     static readonly string[] Keep = {
@@ -121,7 +123,7 @@ public static class Updater
         {
             string rel = src.Substring(root.Length).TrimStart('\\', '/');
             string dst = Path.Combine(target, rel);
-            if (keepUserFiles && File.Exists(dst) && Keep.Any(k => k.Equals(rel, StringComparison.OrdinalIgnoreCase)))
+            if (keepUserFiles && File.Exists(dst) && Keep.Any(k => k.Equals(rel.Replace('/', '\\'), StringComparison.OrdinalIgnoreCase)))
                 continue;
             Directory.CreateDirectory(Path.GetDirectoryName(dst));
             File.Copy(src, dst, true);
