@@ -23,7 +23,8 @@ inotifywait -mqr -e close_write --format '%w%f' "$OUT" > >(while read -r f; do
 done) &
 WATCH_PID=$!
 
-exec 3< <(exec python3 "$REPO/stubs/release_server.py" --port 0 --version "${RELEASE_VERSION:-1.8.0}" 2>>"$WORK/server.log")
+# a fixed port: the downloaded release's utils/targets.txt points at it across starts
+exec 3< <(exec python3 "$REPO/stubs/release_server.py" --port 8642 --version "${RELEASE_VERSION:-1.8.0}" 2>>"$WORK/server.log")
 SERVER_PID=$!
 trap 'kill $SERVER_PID $WATCH_PID 2>/dev/null' EXIT
 trap 'exit 1' INT TERM

@@ -60,7 +60,7 @@ public sealed class Controller
             st.Mode = Mode.Session;
             st.Strategy = sessionStrategy;
         }
-        else if (WinwsRunning()) st.Mode = Mode.External;
+        else if (Running("winws")) st.Mode = Mode.External;
         return st;
     }
 
@@ -165,22 +165,27 @@ public sealed class Controller
     static ServiceController FindService() =>
         ServiceController.GetServices().FirstOrDefault(s => s.ServiceName.Equals(ServiceName, StringComparison.OrdinalIgnoreCase));
 
-    static bool WinwsRunning()
+    public static void KillWinws() => Kill("winws");
+
+    internal static bool Running(string process)
     {
-        Process[] all = Process.GetProcessesByName("winws");
+        Process[] all = Process.GetProcessesByName(process);
         foreach (Process p in all) p.Dispose();
         return all.Length > 0;
     }
 
-    public static void KillWinws()
+    /// <summary>Завершает все процессы с этим именем; возвращает, сколько завершено.</summary>
+    internal static int Kill(string process)
     {
-        foreach (Process p in Process.GetProcessesByName("winws"))
+        int n = 0;
+        foreach (Process p in Process.GetProcessesByName(process))
         {
             using (p)
             {
-                try { p.Kill(); p.WaitForExit(3000); } catch (Exception) { }
+                try { p.Kill(); p.WaitForExit(3000); n++; } catch (Exception) { }
             }
         }
+        return n;
     }
 
     /// <summary>Консольная утилита без окна; ждёт завершения не дольше timeoutMs. Возвращает код выхода или -1.</summary>

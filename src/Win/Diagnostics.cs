@@ -40,13 +40,13 @@ public static class Diagnostics
         var items = new List<DiagItem>();
         if (f.HasCyrillicPath)
             items.Add(new DiagItem { Level = Level.Error, Text = "В пути к папке zapret есть русские буквы: " + f.Root + ". winws.exe может не найти свои файлы — перенесите папку, например в C:\\zapret." });
-        foreach (string name in Bypass.Where(Running))
+        foreach (string name in Bypass.Where(Controller.Running))
             items.Add(new DiagItem
             {
                 Level = Level.Error, Text = "Запущен другой обход: " + name + ". Два обхода мешают друг другу.",
                 FixLabel = "Остановить " + name, Fix = () => Stop(name),
             });
-        foreach (var (process, title) in Conflicts.Where(c => Running(c.process)))
+        foreach (var (process, title) in Conflicts.Where(c => Controller.Running(c.process)))
             items.Add(new DiagItem { Level = Level.Warn, Text = title + " может мешать zapret. Если обход не работает, выключите или удалите эту программу.", Link = WinDivert });
         foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
             if (ni.OperationalStatus == OperationalStatus.Up && Vpn.Any(v => (ni.Name + " " + ni.Description).IndexOf(v, StringComparison.OrdinalIgnoreCase) >= 0))
@@ -62,25 +62,7 @@ public static class Diagnostics
         return items;
     }
 
-    static bool Running(string process)
-    {
-        Process[] all = Process.GetProcessesByName(process);
-        foreach (Process p in all) p.Dispose();
-        return all.Length > 0;
-    }
-
-    static string Stop(string process)
-    {
-        int n = 0;
-        foreach (Process p in Process.GetProcessesByName(process))
-        {
-            using (p)
-            {
-                try { p.Kill(); p.WaitForExit(3000); n++; } catch (Exception) { }
-            }
-        }
-        return "Остановлено процессов " + process + ": " + n;
-    }
+    static string Stop(string process) => "Остановлено процессов " + process + ": " + Controller.Kill(process);
 
     static string DisableProxy()
     {
@@ -92,7 +74,7 @@ public static class Diagnostics
     public static string ClearDiscordCache()
     {
         var lines = new List<string>();
-        if (Running("Discord")) lines.Add(Stop("Discord"));
+        if (Controller.Running("Discord")) lines.Add(Stop("Discord"));
         string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "discord");
         foreach (string dir in new[] { "Cache", "Code Cache", "GPUCache" })
         {
