@@ -20,12 +20,7 @@ namespace ZapretGui.Tests
 
         public BypassTests()
         {
-            form = Ui.Run(() =>
-            {
-                var f = new MainForm(tool, AppSettings.Load(Path.Combine(tool.Root, "ZapretGUI.ini")), false);
-                f.Show();
-                return f;
-            });
+            form = Ui.MainWindow(tool);
             names = form.Strategies().Select(s => s.Name).ToArray();
         }
 

@@ -12,13 +12,6 @@ namespace ZapretGui.Tests
     /// <summary>Подбор стратегии и свои списки — кнопками своих страниц.</summary>
     public class PageTests
     {
-        static MainForm Open(ZapretFolder tool) => Ui.Run(() =>
-        {
-            var f = new MainForm(tool, AppSettings.Load(Path.Combine(tool.Root, "ZapretGUI.ini")), false);
-            f.Show();
-            return f;
-        });
-
         [Fact]
         public void Strategy_test_checks_every_strategy_marks_the_best_writes_the_report_and_turns_it_on()
         {
@@ -31,7 +24,7 @@ namespace ZapretGui.Tests
                     "\"%BIN%winws.exe\" --hostlist=\"%LISTS%missing.txt\"\r\n");
                 Environment.CurrentDirectory = Stubs.TempDir();
                 File.Copy(Path.Combine(Stubs.Repo, "stubs", "tools", "curl.exe"), "curl.exe");
-                MainForm form = Open(tool);
+                MainForm form = Ui.MainWindow(tool);
                 try
                 {
                     Ui.Run(() => { form.Select(1); Ui.Find<Button>(form, "Начать проверку").PerformClick(); });
@@ -62,7 +55,7 @@ namespace ZapretGui.Tests
         public void Own_lists_save_cleaned_keep_a_placeholder_and_reload_without_it()
         {
             ZapretFolder tool = Stubs.Tool();
-            MainForm form = Open(tool);
+            MainForm form = Ui.MainWindow(tool);
             try
             {
                 Ui.Run(() => form.Select(2));

@@ -112,6 +112,14 @@ namespace ZapretGui.Tests
             }
         }
 
+        /// <summary>Главное окно на папке, как его открывает Program (скрытое — как при --tray).</summary>
+        public static ZapretGui.UI.MainForm MainWindow(ZapretFolder tool, bool hidden = false) => Run(() =>
+        {
+            var f = new ZapretGui.UI.MainForm(tool, AppSettings.Load(Path.Combine(tool.Root, "ZapretGUI.ini")), hidden);
+            f.Show();
+            return f;
+        });
+
         /// <summary>Все потомки control (страницы, карточки, кнопки).</summary>
         public static System.Collections.Generic.IEnumerable<Control> All(Control control) =>
             control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));

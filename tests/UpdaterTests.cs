@@ -21,13 +21,7 @@ namespace ZapretGui.Tests
             Fakes.Replace(tool, Fakes.Game, "stun_example");
             File.WriteAllText(Path.Combine(tool.Root, "general (OLD).bat"), "");
 
-            // как при запуске в трей: окно скрыто, но Show (Application.Run) создаёт его handle
-            MainForm form = Ui.Run(() =>
-            {
-                var f = new MainForm(tool, AppSettings.Load(Path.Combine(tool.Root, "ZapretGUI.ini")), true);
-                f.Show();
-                return f;
-            });
+            MainForm form = Ui.MainWindow(tool, hidden: true);
             try
             {
                 using (new ReleaseServer("1.9.0"))
