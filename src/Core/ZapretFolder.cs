@@ -24,8 +24,9 @@ namespace ZapretGui.Core
         public ZapretFolder(string root)
         {
             // Trailing slashes are trimmed so Path.Combine and the property paths never produce
-            // doubled separators.
-            Root = Path.GetFullPath(root).TrimEnd('\\', '/');
+            // doubled separators; a drive root keeps its separator, else it would turn relative.
+            string full = Path.GetFullPath(root);
+            Root = full == Path.GetPathRoot(full) ? full : full.TrimEnd('\\', '/');
         }
 
         public static bool IsValid(string dir)

@@ -115,10 +115,11 @@ namespace ZapretGui.UI
             otherFolder.Click += (s, e) => ChangeFolder();
 
             // The update status is refreshed only while the page is shown and no busy task is
-            // running, because ShowUpdate enables the update button from !m.Busy.
+            // running; while one runs, the update button is disabled, as RunBusy would drop its click.
             m.StatusChanged += () =>
             {
                 if (Visible && !m.Busy) ShowUpdate(m.LatestVersion);
+                else updateNow.Enabled = !m.Busy;
             };
             VisibleChanged += (s, e) =>
             {

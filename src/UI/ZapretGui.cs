@@ -80,7 +80,8 @@ namespace ZapretGui.UI {
                     if (active) Draw.Gloss(g, r, Theme.SidebarActive, r.Height / 2, false, false);
                     else if (hover) {
                         using (var p = Draw.Rounded(r, r.Height / 2))
-                            g.FillPath(new SolidBrush(Draw.Alpha(Color.White, 50)), p);
+                        using (var b = new SolidBrush(Draw.Alpha(Color.White, 50)))
+                            g.FillPath(b, p);
                     }
                     // On Gloss, a dark translucent copy of the text is drawn one pixel right and
                     // down from the main text at (8, 0), so it shows as a drop shadow.
@@ -91,13 +92,13 @@ namespace ZapretGui.UI {
                     // item becomes active.
                     txt = (active ? " > " : "   ") + title;
                     if (active) {
-                        g.FillRectangle(new SolidBrush(Theme.SidebarActive), 0, 0, Width, Height);
+                        using (var b = new SolidBrush(Theme.SidebarActive)) g.FillRectangle(b, 0, 0, Width, Height);
                         fg = Color.Black;
-                    } else if (hover) g.FillRectangle(new SolidBrush(Color.FromArgb(0, 50, 15)), 0, 0, Width, Height);
+                    } else if (hover) using (var b = new SolidBrush(Color.FromArgb(0, 50, 15))) g.FillRectangle(b, 0, 0, Width, Height);
                     break;
                 case Kind.Classic:
                     if (active) {
-                        g.FillRectangle(new SolidBrush(Theme.SidebarActive), 0, 0, Width, Height);
+                        using (var b = new SolidBrush(Theme.SidebarActive)) g.FillRectangle(b, 0, 0, Width, Height);
                         Draw.Bevel(g, new Rectangle(0, 0, Width, Height), true, true);
                     } else if (hover) {
                         using (var dot = new Pen(Draw.Alpha(Color.White, 160), 1) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dot })
@@ -107,10 +108,10 @@ namespace ZapretGui.UI {
                 case Kind.Neon:
                     using (var p = Draw.Rounded(new RectangleF(4, 4, Width - 9, Height - 9), 8)) {
                         if (active) {
-                            g.FillPath(new SolidBrush(Draw.Alpha(Theme.SidebarActive, 45)), p);
+                            using (var b = new SolidBrush(Draw.Alpha(Theme.SidebarActive, 45))) g.FillPath(b, p);
                             Draw.NeonBorder(g, p, Theme.SidebarActive, 1);
                             fg = Draw.Mix(Theme.SidebarActive, Color.White, 0.6f);
-                        } else if (hover) g.FillPath(new SolidBrush(Draw.Alpha(Color.White, 25)), p);
+                        } else if (hover) using (var b = new SolidBrush(Draw.Alpha(Color.White, 25))) g.FillPath(b, p);
                     }
                     break;
             }
@@ -151,7 +152,8 @@ namespace ZapretGui.UI {
                     // 3), and for the 1.5-pixel border.
                     var r = new RectangleF(1, 1, Width - 4, Height - 5);
                     using (var shadow = Draw.Rounded(new RectangleF(r.X + 2, r.Y + 3, r.Width, r.Height), 14))
-                        g.FillPath(new SolidBrush(Color.FromArgb(40, 20, 60, 120)), shadow);
+                    using (var sb = new SolidBrush(Color.FromArgb(40, 20, 60, 120)))
+                        g.FillPath(sb, shadow);
                     using (var p = Draw.Rounded(r, 14)) {
                         using (var b = new System.Drawing.Drawing2D.LinearGradientBrush(r, Draw.Alpha(Theme.CardBack, 245), Draw.Alpha(Theme.CardEnd, 240), 90))
                             g.FillPath(b, p);
@@ -167,7 +169,7 @@ namespace ZapretGui.UI {
                     break;
                 }
                 case Kind.Matrix:
-                    g.FillRectangle(new SolidBrush(Draw.Alpha(Theme.CardBack, 235)), 0, 0, Width, Height);
+                    using (var b = new SolidBrush(Draw.Alpha(Theme.CardBack, 235))) g.FillRectangle(b, 0, 0, Width, Height);
                     using (var p = new Pen(Draw.Alpha(Theme.Border, 120))) g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
                     using (var p = new Pen(Theme.Accent, 2)) {
                         // The corner brackets are 12 pixels long. w and h are the last pixel
@@ -180,7 +182,7 @@ namespace ZapretGui.UI {
                     }
                     break;
                 case Kind.Classic:
-                    g.FillRectangle(new SolidBrush(Theme.CardBack), 0, 0, Width, Height);
+                    using (var b = new SolidBrush(Theme.CardBack)) g.FillRectangle(b, 0, 0, Width, Height);
                     Draw.Bevel(g, new Rectangle(0, 0, Width, Height), true, true);
                     break;
                 case Kind.Neon:
@@ -188,7 +190,7 @@ namespace ZapretGui.UI {
                     // path.
                     using (var p = Draw.Rounded(new RectangleF(5, 5, Width - 11, Height - 11), 10)) {
                         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                        g.FillPath(new SolidBrush(Draw.Alpha(Theme.CardBack, 225)), p);
+                        using (var b = new SolidBrush(Draw.Alpha(Theme.CardBack, 225))) g.FillPath(b, p);
                         Draw.NeonBorder(g, p, Theme.Border, 0.8f);
                     }
                     break;
@@ -473,8 +475,8 @@ namespace ZapretGui.UI {
 
         private void Run() {
             List<DiagItem> items = null;
-            // The previous results are replaced by a placeholder while the check runs.
-            list.Controls.Clear();
+            // The previous results are disposed and replaced by a placeholder while the check runs.
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
             list.Controls.Add(Theme.Hint("Проверяю…"));
             m.RunBusy("Диагностика", () => items = Diagnostics.Run(m.F), () => Show(items));
         }
@@ -483,7 +485,7 @@ namespace ZapretGui.UI {
             // Layout is suspended while rows are added, so the list is laid out once at
             // ResumeLayout.
             list.SuspendLayout();
-            list.Controls.Clear();
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
             // The text width is the card's inner width less 40 pixels for the badge column, with a
             // floor of 300 pixels in the assignment below.
             int w = listCard.Width - listCard.Padding.Horizontal - 40;

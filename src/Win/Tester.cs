@@ -86,6 +86,7 @@ public sealed class Tester
             finally
             {
                 try { if (p != null && !p.HasExited) { p.Kill(); p.WaitForExit(3000); } } catch { }
+                p?.Dispose();
                 Controller.KillWinws();
             }
             results.Add(r);
