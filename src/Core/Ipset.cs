@@ -10,12 +10,12 @@ namespace ZapretGui.Core
     {
         public const string Dummy = "203.0.113.113/32";
 
-        private static string File_(ZapretFolder f) => Path.Combine(f.Lists, "ipset-all.txt");
+        private static string ListFile(ZapretFolder f) => Path.Combine(f.Lists, "ipset-all.txt");
         private static string Backup(ZapretFolder f) => Path.Combine(f.Lists, "ipset-all.txt.backup");
 
         public static IpsetMode Get(ZapretFolder f)
         {
-            string file = File_(f);
+            string file = ListFile(f);
             // A missing or blank file counts as Any, meaning no IP filter.
             if (!File.Exists(file)) return IpsetMode.Any; // empty rule = no filter
             string content = File.ReadAllText(file);
@@ -35,7 +35,7 @@ namespace ZapretGui.Core
             // When the mode is already the target, nothing changes, so the backup is not touched.
             if (current == target) return;
 
-            string file = File_(f);
+            string file = ListFile(f);
             string backup = Backup(f);
 
             if (target == IpsetMode.Loaded)
@@ -63,6 +63,6 @@ namespace ZapretGui.Core
         }
 
         /// <summary>Saves a freshly fetched list as lists/ipset-all.txt.</summary>
-        public static void WriteLoaded(ZapretFolder f, string content) => File.WriteAllText(File_(f), content);
+        public static void WriteLoaded(ZapretFolder f, string content) => File.WriteAllText(ListFile(f), content);
     }
 }

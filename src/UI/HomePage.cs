@@ -88,9 +88,9 @@ namespace ZapretGui.UI
 
             // SetTheme clears all StatusChanged subscribers before rebuilding, so the disposed
             // page stops receiving refreshes.
-            m.StatusChanged += Refresh_;
+            m.StatusChanged += ShowStatus;
             // The page refreshes each time it is shown, so it is current after a page switch.
-            VisibleChanged += (s, e) => { if (Visible) Refresh_(); };
+            VisibleChanged += (s, e) => { if (Visible) ShowStatus(); };
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace ZapretGui.UI
             return b;
         }
 
-        private void Refresh_()
+        private void ShowStatus()
         {
             // The updating flag mutes the strategy and autostart handlers while this method fills
             // the controls, so a refresh never saves a strategy, restarts bypass, or installs or

@@ -45,7 +45,7 @@ namespace ZapretGui.UI
                     m.F.WriteList("ipset-exclude-user.txt", ipExclude.Text);
                     // The boxes are reloaded after writing, so they show the cleaned form of what
                     // was saved.
-                    Load_();
+                    LoadLists();
                     saved.Text = "Сохранено в " + DateTime.Now.ToString("HH:mm:ss");
                     m.Log("Свои списки сохранены");
                     // OfferRestart asks only when bypass runs in Session or Service mode.
@@ -58,7 +58,7 @@ namespace ZapretGui.UI
             };
             open.Click += (s, e) => MainForm.OpenFolder(m.F.Lists);
 
-            VisibleChanged += (s, e) => { if (Visible) Load_(); };
+            VisibleChanged += (s, e) => { if (Visible) LoadLists(); };
         }
 
         private static TextBox Box()
@@ -71,7 +71,7 @@ namespace ZapretGui.UI
             };
         }
 
-        private void Load_()
+        private void LoadLists()
         {
             // The user list files are created if needed before they are read.
             m.F.EnsureUserLists();

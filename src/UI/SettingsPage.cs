@@ -45,7 +45,7 @@ namespace ZapretGui.UI
                 {
                     // BeginInvoke defers the theme switch until this CheckedChanged handler has
                     // returned, because SetTheme may rebuild or restyle the controls that are
-                    // raising the event. Comparing with Theme.Current.Id skips the call when Load_
+                    // raising the event. Comparing with Theme.Current.Id skips the call when LoadSettings
                     // re-checks the radio that is already current.
                     if (((RadioButton)s).Checked && id != Theme.Current.Id)
                         BeginInvoke(new Action(() => m.SetTheme(id)));
@@ -92,10 +92,10 @@ namespace ZapretGui.UI
             {
                 int n = Updater.UpdateIpset(m.F);
                 m.Log($"Список IP обновлён: {n} строк");
-            }, () => { Load_(); m.OfferRestart(); });
+            }, () => { LoadSettings(); m.OfferRestart(); });
             fakeDiscord.SelectedIndexChanged += (s, e) => SetFake("ACTIVE_DISCORD_UDP.bin", fakeDiscord);
             fakeGame.SelectedIndexChanged += (s, e) => SetFake("ACTIVE_GAME_UDP.bin", fakeGame);
-            // While Load_ fills the controls, changing the checkbox must not write the same value
+            // While LoadSettings fills the controls, changing the checkbox must not write the same value
             // back to the settings.
             autoUpdate.CheckedChanged += (s, e) => { if (!loading) m.F.CheckUpdatesEnabled = autoUpdate.Checked; };
             check.Click += (s, e) =>
@@ -125,7 +125,7 @@ namespace ZapretGui.UI
             {
                 // The page re-reads all settings each time it becomes visible, so changes made
                 // elsewhere show up without keeping any cached state.
-                if (Visible) Load_();
+                if (Visible) LoadSettings();
             };
         }
 
@@ -144,7 +144,7 @@ namespace ZapretGui.UI
             return new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 300, Margin = new Padding(0, 0, 0, 6) };
         }
 
-        void Load_()
+        void LoadSettings()
         {
             // The loading flag stops the change handlers from saving while the controls are being
             // set. The finally block clears it even when reading fails, otherwise the page would
@@ -204,13 +204,13 @@ namespace ZapretGui.UI
             m.Log($"Игровой фильтр: {g.Mode}, TCP {tcp}, UDP {udp}");
             // The page is reloaded from what was saved, so the fields show the normalized ranges
             // returned by ValidateRange.
-            Load_();
+            LoadSettings();
             m.OfferRestart();
         }
 
         void SetIpset()
         {
-            // This guard also covers the Load_ call at the end of this method, which re-checks a
+            // This guard also covers the LoadSettings call at the end of this method, which re-checks a
             // radio and would otherwise call back into SetIpset.
             if (loading) return;
             IpsetMode mode = ipLoaded.Checked ? IpsetMode.Loaded : ipNone.Checked ? IpsetMode.None : IpsetMode.Any;
@@ -226,7 +226,7 @@ namespace ZapretGui.UI
             }
             // The page is reloaded even after a failure, so the radios go back to the mode that
             // actually applies on disk.
-            Load_();
+            LoadSettings();
         }
 
         void SetFake(string active, ComboBox combo)
