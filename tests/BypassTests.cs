@@ -26,7 +26,7 @@ namespace ZapretGui.Tests
 
         public void Dispose()
         {
-            Ui.Run(() => { form.C.StopEverything(removeService: false); form.Dispose(); });
+            Ui.Run(() => { form.Controller.StopEverything(removeService: false); form.Dispose(); });
         }
 
         string LogText => Ui.Run(() => Ui.All(form).OfType<TextBox>().First(t => t.ReadOnly).Text);
@@ -74,9 +74,9 @@ namespace ZapretGui.Tests
         public void A_strategy_whose_list_is_missing_fails_to_start()
         {
             File.Delete(Path.Combine(tool.Lists, "list-general.txt"));
-            var x = Assert.Throws<InvalidOperationException>(() => form.C.StartSession(form.Strategies()[0]));
+            var x = Assert.Throws<InvalidOperationException>(() => form.Controller.StartSession(form.Strategies()[0]));
             Assert.Contains("код 1", x.Message);
-            Assert.Equal(Mode.Off, form.C.GetStatus().Mode);
+            Assert.Equal(Mode.Off, form.Controller.GetStatus().Mode);
             Assert.Equal(0, WinwsCount());
         }
 
@@ -84,8 +84,8 @@ namespace ZapretGui.Tests
         public void Service_install_ends_in_the_service_managers_error_here_and_leaves_nothing_behind()
         {
             // на Windows служба ставится через advapi32; здесь её нет — ошибка, а статус по-прежнему читается
-            Assert.ThrowsAny<Exception>(() => form.C.InstallService(form.Strategies()[0]));
-            Status st = form.C.GetStatus();
+            Assert.ThrowsAny<Exception>(() => form.Controller.InstallService(form.Strategies()[0]));
+            Status st = form.Controller.GetStatus();
             Assert.False(st.ServiceInstalled);
             Assert.Equal(Mode.Off, st.Mode);
         }

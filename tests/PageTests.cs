@@ -45,7 +45,7 @@ namespace ZapretGui.Tests
                 }
                 finally
                 {
-                    Ui.Run(() => { form.C.StopEverything(false); form.Dispose(); });
+                    Ui.Run(() => { form.Controller.StopEverything(false); form.Dispose(); });
                     Environment.CurrentDirectory = cwd;
                 }
             }

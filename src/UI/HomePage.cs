@@ -74,8 +74,8 @@ namespace ZapretGui.UI
             {
                 if (updating) return;
                 string name = (string)strategy.SelectedItem;
-                m.S.Strategy = name;
-                m.S.Save();
+                m.Settings.Strategy = name;
+                m.Settings.Save();
                 // Меняем стратегию — применяем сразу, если обход уже работает.
                 if (m.Status.Mode == Mode.Session) m.TurnOn(name, false);
                 else if (m.Status.Mode == Mode.Service) m.TurnOn(name, true);
@@ -173,17 +173,17 @@ namespace ZapretGui.UI
                 // request anyway, and this keeps the controls from suggesting otherwise.
                 toggle.Enabled = strategy.Enabled = autostart.Enabled = !m.Busy;
 
-                string version = m.F.Version ?? "?";
+                string version = m.Folder.Version ?? "?";
                 // The banner appears only when a latest version is known and is newer. An unknown
                 // local version is shown as "?".
-                if (m.LatestVersion != null && Updater.IsNewer(m.LatestVersion, m.F.Version))
+                if (m.LatestVersion != null && Updater.IsNewer(m.LatestVersion, m.Folder.Version))
                 {
                     update.Text = "Доступна новая версия zapret " + m.LatestVersion + " → обновить в настройках";
                     update.Visible = true;
                 }
                 else update.Visible = false;
 
-                info.Text = "zapret-discord-youtube " + version + " · " + m.F.Root;
+                info.Text = "zapret-discord-youtube " + version + " · " + m.Folder.Root;
             }
             finally { updating = false; }
         }

@@ -40,9 +40,9 @@ namespace ZapretGui.UI
                 {
                     // The three writes are independent. If one fails, the files before it are
                     // already written, and the message box reports only that failure.
-                    m.F.WriteList("list-general-user.txt", general.Text);
-                    m.F.WriteList("list-exclude-user.txt", exclude.Text);
-                    m.F.WriteList("ipset-exclude-user.txt", ipExclude.Text);
+                    m.Folder.WriteList("list-general-user.txt", general.Text);
+                    m.Folder.WriteList("list-exclude-user.txt", exclude.Text);
+                    m.Folder.WriteList("ipset-exclude-user.txt", ipExclude.Text);
                     // The boxes are reloaded after writing, so they show the cleaned form of what
                     // was saved.
                     LoadLists();
@@ -56,7 +56,7 @@ namespace ZapretGui.UI
                     MessageBox.Show(this, x.Message, "Списки", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             };
-            open.Click += (s, e) => MainForm.OpenFolder(m.F.Lists);
+            open.Click += (s, e) => MainForm.OpenFolder(m.Folder.Lists);
 
             VisibleChanged += (s, e) => { if (Visible) LoadLists(); };
         }
@@ -74,10 +74,10 @@ namespace ZapretGui.UI
         private void LoadLists()
         {
             // The user list files are created if needed before they are read.
-            m.F.EnsureUserLists();
-            general.Text = Clean(m.F.ReadList("list-general-user.txt"));
-            exclude.Text = Clean(m.F.ReadList("list-exclude-user.txt"));
-            ipExclude.Text = Clean(m.F.ReadList("ipset-exclude-user.txt"));
+            m.Folder.EnsureUserLists();
+            general.Text = Clean(m.Folder.ReadList("list-general-user.txt"));
+            exclude.Text = Clean(m.Folder.ReadList("list-exclude-user.txt"));
+            ipExclude.Text = Clean(m.Folder.ReadList("ipset-exclude-user.txt"));
         }
 
         // Список по умолчанию содержит заглушку — её показывать не нужно.

@@ -12,9 +12,9 @@ namespace ZapretGui.UI
 {
     internal sealed class MainForm : Form
     {
-        public readonly ZapretFolder F;
-        public readonly Controller C;
-        public readonly AppSettings S;
+        public readonly ZapretFolder Folder;
+        public readonly Controller Controller;
+        public readonly AppSettings Settings;
 
         private Panel content;
         private int currentPage;
@@ -37,10 +37,10 @@ namespace ZapretGui.UI
 
         public MainForm(ZapretFolder folder, AppSettings settings, bool startHidden)
         {
-            F = folder;
-            S = settings;
-            C = new Controller(F);
-            C.Log += msg => Log(msg);
+            Folder = folder;
+            Settings = settings;
+            Controller = new Controller(Folder);
+            Controller.Log += msg => Log(msg);
             allowShow = !startHidden;
 
             AutoScaleDimensions = new SizeF(96, 96);
@@ -71,9 +71,9 @@ namespace ZapretGui.UI
 
             Select(0);
             RefreshStatus();
-            Log("zapret " + F.Version + " в " + F.Root);
+            Log("zapret " + Folder.Version + " в " + Folder.Root);
 
-            if (F.CheckUpdatesEnabled) CheckUpdates(silent: true);
+            if (Folder.CheckUpdatesEnabled) CheckUpdates(silent: true);
         }
 
         private void BuildUi()
@@ -120,8 +120,8 @@ namespace ZapretGui.UI
                 MessageBox.Show(this, "Дождитесь окончания текущего действия.", "Тема", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            S.Theme = name;
-            S.Save();
+            Settings.Theme = name;
+            Settings.Save();
             Theme.Apply(name);
 
             string log = logBox.Text;
@@ -188,20 +188,20 @@ namespace ZapretGui.UI
 
         // ------------------------------------------------------ стратегии
 
-        public List<Strategy> Strategies() => F.Strategies();
+        public List<Strategy> Strategies() => Folder.Strategies();
         /// <summary>
         /// A null name returns null without listing the strategies.
         /// </summary>
         public Strategy FindStrategy(string name) => name == null ? null : Strategies().FirstOrDefault(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Стратегия, которая выбрана в списке.</summary>
-        public string SelectedStrategy => Status.Strategy ?? Status.ServiceStrategy ?? FindStrategy(S.Strategy)?.Name ?? Strategies().FirstOrDefault()?.Name;
+        public string SelectedStrategy => Status.Strategy ?? Status.ServiceStrategy ?? FindStrategy(Settings.Strategy)?.Name ?? Strategies().FirstOrDefault()?.Name;
 
         // ------------------------------------------------------ состояние
 
         public void RefreshStatus()
         {
-            try { Status = C.GetStatus(); } catch (Exception x) { Log("Статус: " + x.Message); }
+            try { Status = Controller.GetStatus(); } catch (Exception x) { Log("Статус: " + x.Message); }
 
             bool on = Status.Mode != Mode.Off;
             tray.Icon = on ? iconOn : iconOff;
@@ -252,8 +252,8 @@ namespace ZapretGui.UI
         {
             Strategy s = FindStrategy(strategy);
             if (s == null) return;
-            S.Strategy = s.Name;
-            S.Save();
+            Settings.Strategy = s.Name;
+            Settings.Save();
 
             if (asService)
             {
@@ -261,19 +261,19 @@ namespace ZapretGui.UI
                 // and bypass is not running as a session. Otherwise the service is installed again
                 // with the new strategy.
                 if (Status.ServiceInstalled && s.Name.Equals(Status.ServiceStrategy, StringComparison.OrdinalIgnoreCase) && Status.Mode != Mode.Session)
-                    RunBusy("Запуск", () => C.StartService(), null);
+                    RunBusy("Запуск", () => Controller.StartService(), null);
                 else
-                    RunBusy("Установка службы", () => C.InstallService(s), null);
+                    RunBusy("Установка службы", () => Controller.InstallService(s), null);
             }
             else
             {
-                RunBusy("Запуск", () => C.StartSession(s), null);
+                RunBusy("Запуск", () => Controller.StartSession(s), null);
             }
         }
 
         public void TurnOff()
         {
-            RunBusy("Остановка", () => C.StopEverything(removeService: false), null);
+            RunBusy("Остановка", () => Controller.StopEverything(removeService: false), null);
         }
 
         public void SetAutostart(bool on, string strategy)
@@ -289,8 +289,8 @@ namespace ZapretGui.UI
             Strategy s = FindStrategy(strategy);
             RunBusy("Удаление службы", () =>
             {
-                C.StopEverything(removeService: true);
-                if (wasOn && s != null) C.StartSession(s);
+                Controller.StopEverything(removeService: true);
+                if (wasOn && s != null) Controller.StartSession(s);
             }, null);
         }
 
@@ -302,9 +302,9 @@ namespace ZapretGui.UI
             Strategy s = FindStrategy(Status.Strategy) ?? FindStrategy(SelectedStrategy);
             if (s == null) return;
             if (Status.Mode == Mode.Service)
-                RunBusy("Перезапуск", () => C.InstallService(s), null);
+                RunBusy("Перезапуск", () => Controller.InstallService(s), null);
             else
-                RunBusy("Перезапуск", () => C.StartSession(s), null);
+                RunBusy("Перезапуск", () => Controller.StartSession(s), null);
         }
 
         // ------------------------------------------------------ обновления
@@ -320,8 +320,8 @@ namespace ZapretGui.UI
                     return;
                 }
                 LatestVersion = t.Result;
-                bool newer = Updater.IsNewer(LatestVersion, F.Version);
-                Log(newer ? "Доступна новая версия zapret: " + LatestVersion : "Установлена последняя версия zapret (" + F.Version + ")");
+                bool newer = Updater.IsNewer(LatestVersion, Folder.Version);
+                Log(newer ? "Доступна новая версия zapret: " + LatestVersion : "Установлена последняя версия zapret (" + Folder.Version + ")");
                 if (newer && silent) tray.ShowBalloonTip(5000, "zapret", "Доступна версия " + LatestVersion + ". Обновить можно в настройках.", ToolTipIcon.Info);
                 StatusChanged?.Invoke();
                 done?.Invoke(LatestVersion);
@@ -336,14 +336,14 @@ namespace ZapretGui.UI
             string strategy = before.Strategy ?? SelectedStrategy;
             RunBusy("Обновление zapret", () =>
             {
-                C.StopEverything(removeService: true);
-                Updater.InstallLatest(F.Root, msg => Log(msg));
+                Controller.StopEverything(removeService: true);
+                Updater.InstallLatest(Folder.Root, msg => Log(msg));
                 // The saved strategy may be missing after the update, so the first available one
                 // is used instead.
                 Strategy s = FindStrategy(strategy) ?? Strategies().FirstOrDefault();
-                if (before.ServiceInstalled && s != null) C.InstallService(s);
-                else if (before.Mode == Mode.Session && s != null) C.StartSession(s);
-            }, () => { LatestVersion = F.Version; });
+                if (before.ServiceInstalled && s != null) Controller.InstallService(s);
+                else if (before.Mode == Mode.Session && s != null) Controller.StartSession(s);
+            }, () => { LatestVersion = Folder.Version; });
         }
 
         // ------------------------------------------------------ трей
@@ -392,7 +392,7 @@ namespace ZapretGui.UI
                 if (MessageBox.Show(this, "Обход работает без службы и выключится вместе с программой. Выйти?", "zapret",
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             }
-            C.StopSession();
+            Controller.StopSession();
             exiting = true;
             tray.Visible = false;
             Application.Exit();
@@ -419,15 +419,15 @@ namespace ZapretGui.UI
             {
                 e.Cancel = true;
                 Hide();
-                if (!S.TrayHintShown)
+                if (!Settings.TrayHintShown)
                 {
                     tray.ShowBalloonTip(5000, "zapret", "Программа свернулась в трей. Выход — правой кнопкой по значку.", ToolTipIcon.Info);
-                    S.TrayHintShown = true;
-                    S.Save();
+                    Settings.TrayHintShown = true;
+                    Settings.Save();
                 }
                 return;
             }
-            if (!exiting) C.StopSession();
+            if (!exiting) Controller.StopSession();
             tray.Visible = false;
             base.OnFormClosing(e);
         }

@@ -90,14 +90,14 @@ namespace ZapretGui.UI
                 rb.CheckedChanged += (s, e) => { if (((RadioButton)s).Checked) SetIpset(); };
             refresh.Click += (s, e) => m.RunBusy("Обновление списка IP", () =>
             {
-                int n = Updater.UpdateIpset(m.F);
+                int n = Updater.UpdateIpset(m.Folder);
                 m.Log($"Список IP обновлён: {n} строк");
             }, () => { LoadSettings(); m.OfferRestart(); });
             fakeDiscord.SelectedIndexChanged += (s, e) => SetFake("ACTIVE_DISCORD_UDP.bin", fakeDiscord);
             fakeGame.SelectedIndexChanged += (s, e) => SetFake("ACTIVE_GAME_UDP.bin", fakeGame);
             // While LoadSettings fills the controls, changing the checkbox must not write the same value
             // back to the settings.
-            autoUpdate.CheckedChanged += (s, e) => { if (!loading) m.F.CheckUpdatesEnabled = autoUpdate.Checked; };
+            autoUpdate.CheckedChanged += (s, e) => { if (!loading) m.Folder.CheckUpdatesEnabled = autoUpdate.Checked; };
             check.Click += (s, e) =>
             {
                 updateStatus.Text = "Проверяю…";
@@ -111,7 +111,7 @@ namespace ZapretGui.UI
                 m.UpdateZapret();
             };
             hosts.Click += (s, e) => UpdateHosts();
-            folder.Click += (s, e) => MainForm.OpenFolder(m.F.Root);
+            folder.Click += (s, e) => MainForm.OpenFolder(m.Folder.Root);
             otherFolder.Click += (s, e) => ChangeFolder();
 
             // The update status is refreshed only while the page is shown and no busy task is
@@ -152,18 +152,18 @@ namespace ZapretGui.UI
             loading = true;
             try
             {
-                GameFilter g = GameFilter.Load(m.F);
+                GameFilter g = GameFilter.Load(m.Folder);
                 (g.Mode == GameMode.All ? gAll : g.Mode == GameMode.Tcp ? gTcp : g.Mode == GameMode.Udp ? gUdp : gOff).Checked = true;
                 tcpPorts.Text = g.TcpRange;
                 udpPorts.Text = g.UdpRange;
 
-                IpsetMode ip = Ipset.Get(m.F);
+                IpsetMode ip = Ipset.Get(m.Folder);
                 (ip == IpsetMode.None ? ipNone : ip == IpsetMode.Loaded ? ipLoaded : ipAny).Checked = true;
                 // The list mode can be chosen only when it is already active or a backup exists to
                 // restore it from.
-                ipLoaded.Enabled = ip == IpsetMode.Loaded || Ipset.HasBackup(m.F);
+                ipLoaded.Enabled = ip == IpsetMode.Loaded || Ipset.HasBackup(m.Folder);
 
-                string[] names = Fakes.Available(m.F).ToArray();
+                string[] names = Fakes.Available(m.Folder).ToArray();
                 foreach (var pair in new[] {
                     new { Combo = fakeDiscord, Active = "ACTIVE_DISCORD_UDP.bin" },
                     new { Combo = fakeGame, Active = "ACTIVE_GAME_UDP.bin" } })
@@ -173,10 +173,10 @@ namespace ZapretGui.UI
                     // SelectedItem.
                     pair.Combo.Items.Clear();
                     pair.Combo.Items.AddRange(names);
-                    string cur = Fakes.Current(m.F, pair.Active);
+                    string cur = Fakes.Current(m.Folder, pair.Active);
                     if (cur != null) pair.Combo.SelectedItem = cur;
                 }
-                autoUpdate.Checked = m.F.CheckUpdatesEnabled;
+                autoUpdate.Checked = m.Folder.CheckUpdatesEnabled;
                 ShowUpdate(m.LatestVersion);
             }
             catch (Exception ex)
@@ -200,7 +200,7 @@ namespace ZapretGui.UI
                 return;
             }
             var g = new GameFilter { Mode = gAll.Checked ? GameMode.All : gTcp.Checked ? GameMode.Tcp : gUdp.Checked ? GameMode.Udp : GameMode.Disabled, TcpRange = tcp, UdpRange = udp };
-            g.Save(m.F);
+            g.Save(m.Folder);
             m.Log($"Игровой фильтр: {g.Mode}, TCP {tcp}, UDP {udp}");
             // The page is reloaded from what was saved, so the fields show the normalized ranges
             // returned by ValidateRange.
@@ -216,7 +216,7 @@ namespace ZapretGui.UI
             IpsetMode mode = ipLoaded.Checked ? IpsetMode.Loaded : ipNone.Checked ? IpsetMode.None : IpsetMode.Any;
             try
             {
-                Ipset.Set(m.F, mode);
+                Ipset.Set(m.Folder, mode);
                 m.Log("Режим ipset: " + mode);
                 m.OfferRestart();
             }
@@ -234,7 +234,7 @@ namespace ZapretGui.UI
             if (loading || combo.SelectedItem == null) return;
             try
             {
-                Fakes.Replace(m.F, active, (string)combo.SelectedItem);
+                Fakes.Replace(m.Folder, active, (string)combo.SelectedItem);
                 m.Log($"{active} ← {combo.SelectedItem}");
                 m.OfferRestart();
             }
@@ -248,12 +248,12 @@ namespace ZapretGui.UI
         {
             // A null latest means no check result is available yet, so only the installed version
             // is shown.
-            if (latest == null) { updateStatus.Text = "Установлена версия " + m.F.Version; updateNow.Visible = false; return; }
+            if (latest == null) { updateStatus.Text = "Установлена версия " + m.Folder.Version; updateNow.Visible = false; return; }
             // IsNewer decides whether the update button appears at all. Equal or older versions
             // hide it.
-            bool newer = Updater.IsNewer(latest, m.F.Version);
-            updateStatus.Text = newer ? "Доступна версия " + latest + " (сейчас " + m.F.Version + ")"
-                : "Установлена последняя версия " + m.F.Version;
+            bool newer = Updater.IsNewer(latest, m.Folder.Version);
+            updateStatus.Text = newer ? "Доступна версия " + latest + " (сейчас " + m.Folder.Version + ")"
+                : "Установлена последняя версия " + m.Folder.Version;
             updateStatus.ForeColor = newer ? Theme.Accent : Theme.Muted;
             updateNow.Visible = newer;
             updateNow.Enabled = !m.Busy;
@@ -299,7 +299,7 @@ namespace ZapretGui.UI
 
         void ChangeFolder()
         {
-            using (var d = new FolderBrowserDialog { Description = "Папка zapret-discord-youtube", SelectedPath = m.F.Root })
+            using (var d = new FolderBrowserDialog { Description = "Папка zapret-discord-youtube", SelectedPath = m.Folder.Root })
             {
                 if (d.ShowDialog(this) != DialogResult.OK) return;
                 if (!ZapretFolder.IsValid(d.SelectedPath))
@@ -307,15 +307,15 @@ namespace ZapretGui.UI
                     MessageBox.Show(this, "В этой папке нет bin\\winws.exe.", "Папка zapret", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                m.S.ZapretPath = d.SelectedPath;
+                m.Settings.ZapretPath = d.SelectedPath;
                 // The new path is saved before the restart, so the relaunched process starts from
                 // the chosen folder.
-                m.S.Save();
+                m.Settings.Save();
                 MessageBox.Show(this, "Программа перезапустится с новой папкой.", "Папка zapret", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 // The session is stopped first so the running winws.exe from the old folder does
                 // not stay running. Environment.Exit ends this process immediately after Restart
                 // has started the new one.
-                m.C.StopSession();
+                m.Controller.StopSession();
                 Application.Restart();
                 Environment.Exit(0);
             }

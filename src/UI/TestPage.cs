@@ -103,7 +103,7 @@ namespace ZapretGui.UI
 
             cts = new CancellationTokenSource();
             CancellationToken token = cts.Token;
-            var tester = new Tester(m.F);
+            var tester = new Tester(m.Folder);
             tester.Progress += (i, count, name) => BeginInvoke(new Action(() =>
             {
                 // The tester reports i starting from 1 when strategy i begins, so i - 1 strategies
@@ -120,8 +120,8 @@ namespace ZapretGui.UI
             {
                 // Both the service and the session are stopped before testing, so a running bypass
                 // does not overlap with the strategy under test.
-                if (before.Mode == Mode.Service) m.C.StopService();
-                m.C.StopSession();
+                if (before.Mode == Mode.Service) m.Controller.StopService();
+                m.Controller.StopSession();
                 try
                 {
                     // Cancellation is checked inside the tester. Stop only requests it, and the
@@ -131,8 +131,8 @@ namespace ZapretGui.UI
                 finally
                 {
                     // вернуть как было — и при остановке тоже
-                    if (before.Mode == Mode.Service) m.C.StartService();
-                    else if (before.Mode == Mode.Session && restore != null) m.C.StartSession(restore);
+                    if (before.Mode == Mode.Service) m.Controller.StartService();
+                    else if (before.Mode == Mode.Session && restore != null) m.Controller.StartSession(restore);
                 }
             }, Finish);
 
@@ -250,7 +250,7 @@ namespace ZapretGui.UI
             {
                 // Each run writes a new file into this folder, which is created if missing.
                 // Earlier reports are left in place.
-                string dir = Path.Combine(m.F.Utils, "test results");
+                string dir = Path.Combine(m.Folder.Utils, "test results");
                 Directory.CreateDirectory(dir);
                 var sb = new StringBuilder();
                 foreach (StrategyResult r in results)

@@ -478,7 +478,7 @@ namespace ZapretGui.UI {
             // The previous results are disposed and replaced by a placeholder while the check runs.
             while (list.Controls.Count > 0) list.Controls[0].Dispose();
             list.Controls.Add(Theme.Hint("Проверяю…"));
-            m.RunBusy("Диагностика", () => items = Diagnostics.Run(m.F), () => Show(items));
+            m.RunBusy("Диагностика", () => items = Diagnostics.Run(m.Folder), () => Show(items));
         }
 
         private void Show(List<DiagItem> items) {
