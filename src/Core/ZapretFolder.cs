@@ -85,7 +85,7 @@ namespace ZapretGui.Core
         public void EnsureUserLists()
         {
             Directory.CreateDirectory(Lists);
-            WriteIfMissing(UserIpsetExclude, "203.0.113.113/32\r\n");
+            WriteIfMissing(UserIpsetExclude, Ipset.Dummy + "\r\n");
             WriteIfMissing(UserList, "# Never leave this file empty\r\ndomain.example.abc\r\n");
             WriteIfMissing(UserExclude, "domain.example.abc\r\n");
         }
@@ -106,7 +106,7 @@ namespace ZapretGui.Core
             // If only comment lines remain, a placeholder entry is added so the file is never left
             // without an entry.
             if (!lines.Any(l => !l.StartsWith("#")))
-                lines.Add(name == UserIpsetExclude ? "203.0.113.113/32" : "domain.example.abc");
+                lines.Add(name == UserIpsetExclude ? Ipset.Dummy : "domain.example.abc");
             File.WriteAllText(Path.Combine(Lists, name), string.Join("\r\n", lines) + "\r\n", new UTF8Encoding(false));
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using ZapretGui.Core;
 
 namespace ZapretGui.UI
 {
@@ -40,9 +41,9 @@ namespace ZapretGui.UI
                 {
                     // The three writes are independent. If one fails, the files before it are
                     // already written, and the message box reports only that failure.
-                    m.Folder.WriteList("list-general-user.txt", general.Text);
-                    m.Folder.WriteList("list-exclude-user.txt", exclude.Text);
-                    m.Folder.WriteList("ipset-exclude-user.txt", ipExclude.Text);
+                    m.Folder.WriteList(ZapretFolder.UserList, general.Text);
+                    m.Folder.WriteList(ZapretFolder.UserExclude, exclude.Text);
+                    m.Folder.WriteList(ZapretFolder.UserIpsetExclude, ipExclude.Text);
                     // The boxes are reloaded after writing, so they show the cleaned form of what
                     // was saved.
                     LoadLists();
@@ -75,9 +76,9 @@ namespace ZapretGui.UI
         {
             // The user list files are created if needed before they are read.
             m.Folder.EnsureUserLists();
-            general.Text = Clean(m.Folder.ReadList("list-general-user.txt"));
-            exclude.Text = Clean(m.Folder.ReadList("list-exclude-user.txt"));
-            ipExclude.Text = Clean(m.Folder.ReadList("ipset-exclude-user.txt"));
+            general.Text = Clean(m.Folder.ReadList(ZapretFolder.UserList));
+            exclude.Text = Clean(m.Folder.ReadList(ZapretFolder.UserExclude));
+            ipExclude.Text = Clean(m.Folder.ReadList(ZapretFolder.UserIpsetExclude));
         }
 
         // Список по умолчанию содержит заглушку — её показывать не нужно.
@@ -91,7 +92,7 @@ namespace ZapretGui.UI
                 string t = l.Trim();
                 // Blank lines and the placeholder lines are hidden. A later save writes only what
                 // is shown, so the placeholders are not written back from here.
-                return t.Length > 0 && t != "domain.example.abc" && t != "203.0.113.113/32" && t != "# Never leave this file empty";
+                return t.Length > 0 && t != "domain.example.abc" && t != Ipset.Dummy && t != "# Never leave this file empty";
             }));
         }
     }

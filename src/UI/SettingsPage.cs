@@ -93,8 +93,8 @@ namespace ZapretGui.UI
                 int n = Updater.UpdateIpset(m.Folder);
                 m.Log($"Список IP обновлён: {n} строк");
             }, () => { LoadSettings(); m.OfferRestart(); });
-            fakeDiscord.SelectedIndexChanged += (s, e) => SetFake("ACTIVE_DISCORD_UDP.bin", fakeDiscord);
-            fakeGame.SelectedIndexChanged += (s, e) => SetFake("ACTIVE_GAME_UDP.bin", fakeGame);
+            fakeDiscord.SelectedIndexChanged += (s, e) => SetFake(Fakes.Discord, fakeDiscord);
+            fakeGame.SelectedIndexChanged += (s, e) => SetFake(Fakes.Game, fakeGame);
             // While LoadSettings fills the controls, changing the checkbox must not write the same value
             // back to the settings.
             autoUpdate.CheckedChanged += (s, e) => { if (!loading) m.Folder.CheckUpdatesEnabled = autoUpdate.Checked; };
@@ -165,8 +165,8 @@ namespace ZapretGui.UI
 
                 string[] names = Fakes.Available(m.Folder).ToArray();
                 foreach (var pair in new[] {
-                    new { Combo = fakeDiscord, Active = "ACTIVE_DISCORD_UDP.bin" },
-                    new { Combo = fakeGame, Active = "ACTIVE_GAME_UDP.bin" } })
+                    new { Combo = fakeDiscord, Active = Fakes.Discord },
+                    new { Combo = fakeGame, Active = Fakes.Game } })
                 {
                     // Both combos are refilled with the same file names. Leaving the selection
                     // empty when Current returns null is allowed, because SetFake ignores a null
