@@ -40,7 +40,7 @@ namespace ZapretGui.UI
             Folder = folder;
             Settings = settings;
             Controller = new Controller(Folder);
-            Controller.Log += msg => Log(msg);
+            Controller.Log += Log;
             allowShow = !startHidden;
 
             AutoScaleDimensions = new SizeF(96, 96);
@@ -337,7 +337,7 @@ namespace ZapretGui.UI
             RunBusy("Обновление zapret", () =>
             {
                 Controller.StopEverything(removeService: true);
-                Updater.InstallLatest(Folder.Root, msg => Log(msg));
+                Updater.InstallLatest(Folder.Root, Log);
                 // The saved strategy may be missing after the update, so the first available one
                 // is used instead.
                 Strategy s = FindStrategy(strategy) ?? Strategies().FirstOrDefault();

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Windows.Forms;
 using ZapretGui.Core;
 using ZapretGui.Win;
@@ -47,7 +46,7 @@ namespace ZapretGui.UI
                     // returned, because SetTheme may rebuild or restyle the controls that are
                     // raising the event. Comparing with Theme.Current.Id skips the call when LoadSettings
                     // re-checks the radio that is already current.
-                    if (((RadioButton)s).Checked && id != Theme.Current.Id)
+                    if (rb.Checked && id != Theme.Current.Id)
                         BeginInvoke(new Action(() => m.SetTheme(id)));
                 };
                 themes.Controls.Add(rb);
@@ -87,7 +86,7 @@ namespace ZapretGui.UI
 
             apply.Click += (s, e) => SaveGame();
             foreach (RadioButton rb in new[] { ipLoaded, ipNone, ipAny })
-                rb.CheckedChanged += (s, e) => { if (((RadioButton)s).Checked) SetIpset(); };
+                rb.CheckedChanged += (s, e) => { if (rb.Checked) SetIpset(); };
             refresh.Click += (s, e) => m.RunBusy("Обновление списка IP", () =>
             {
                 int n = Updater.UpdateIpset(m.Folder);
@@ -101,7 +100,7 @@ namespace ZapretGui.UI
             check.Click += (s, e) =>
             {
                 updateStatus.Text = "Проверяю…";
-                m.CheckUpdates(false, v => ShowUpdate(v));
+                m.CheckUpdates(false, ShowUpdate);
             };
             updateNow.Click += (s, e) =>
             {

@@ -271,8 +271,7 @@ namespace ZapretGui.UI
             var page = new PagePanel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(24, 18, 24, 12) };
             var stack = Stack();
             // Matrix themes put "> " in front of page titles.
-            var head = Label(Kind == Kind.Matrix ? "> " + title : title, H1, Head);
-            stack.Controls.Add(head);
+            stack.Controls.Add(Label(Kind == Kind.Matrix ? "> " + title : title, H1, Head));
             page.Controls.Add(stack);
 
             // Cards are resized on page resize and again whenever a control is added. Without the

@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
-using System.ServiceProcess;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
-using Microsoft.Win32;
 using ZapretGui.Win;
 
 namespace ZapretGui.UI {
@@ -312,7 +306,6 @@ namespace ZapretGui.UI {
             Graphics g = e.Graphics;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-            string tagline = Theme.Current.Tagline;
             switch (Theme.Kind) {
                 case Kind.Gloss:
                     DrawPathText(g, "zapret", new Font("Trebuchet MS", 24, FontStyle.Bold | FontStyle.Italic),
@@ -355,7 +348,7 @@ namespace ZapretGui.UI {
                     TextRenderer.DrawText(g, "zapret", Theme.H1, new Point(8, 0), Color.White);
                     break;
             }
-            TextRenderer.DrawText(g, tagline, Theme.Small, new Point(12, 42), Theme.SidebarText);
+            TextRenderer.DrawText(g, Theme.Current.Tagline, Theme.Small, new Point(12, 42), Theme.SidebarText);
         }
 
         // Текст как векторный путь: тень, градиентная заливка и контур
